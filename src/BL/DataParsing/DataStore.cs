@@ -73,7 +73,7 @@ namespace Encore.BL.DataParsing
         /// The therapy day that a UTC time falls on for a patient: local time is UTC plus the
         /// patient's offset, and a therapy day runs from noon to noon, named after the day it starts on.
         /// </summary>
-        internal static DateTime TherapyDay(DateTime utcTime, int timeZoneOffsetMinutes)
+        private static DateTime TherapyDay(DateTime utcTime, int timeZoneOffsetMinutes)
         {
             return utcTime.AddMinutes(timeZoneOffsetMinutes).AddHours(-12).Date;
         }
