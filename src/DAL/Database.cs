@@ -36,6 +36,14 @@ namespace Encore.DAL
         internal static int Execute(string sql, params object[] parameters)
         {
             using (NpgsqlConnection connection = Open())
+            {
+                return Execute(connection, sql, parameters);
+            }
+        }
+
+        /// <summary>Runs a statement on an open connection, inside its transaction where one is open.</summary>
+        internal static int Execute(NpgsqlConnection connection, string sql, params object[] parameters)
+        {
             using (NpgsqlCommand command = Command(connection, sql, parameters))
             {
                 return command.ExecuteNonQuery();

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using Encore.DAL.Interface.PatientTherapyData;
-using Npgsql;
 
 namespace Encore.DAL
 {
@@ -41,20 +40,14 @@ namespace Encore.DAL
         {
             Database.InTransaction(connection =>
             {
-                using (NpgsqlCommand delete = Database.Command(connection,
+                Database.Execute(connection,
                     "DELETE FROM TherapyDaySummary WHERE PatientID = @patientId AND (@fromDate::date IS NULL OR TherapyDate >= @fromDate::date)",
-                    "patientId", patientId, "fromDate", fromDate))
-                {
-                    delete.ExecuteNonQuery();
-                }
+                    "patientId", patientId, "fromDate", fromDate);
                 foreach (KeyValuePair<DateTime, int> day in usageMinutesByDay)
                 {
-                    using (NpgsqlCommand insert = Database.Command(connection,
+                    Database.Execute(connection,
                         "INSERT INTO TherapyDaySummary (PatientID, CompanyID, TherapyDate, UsageMinutes) VALUES (@patientId, @companyId, @therapyDate::date, @usageMinutes)",
-                        "patientId", patientId, "companyId", companyId, "therapyDate", day.Key, "usageMinutes", day.Value))
-                    {
-                        insert.ExecuteNonQuery();
-                    }
+                        "patientId", patientId, "companyId", companyId, "therapyDate", day.Key, "usageMinutes", day.Value);
                 }
             });
         }
@@ -97,18 +90,12 @@ namespace Encore.DAL
                 {
                     foreach (KeyValuePair<string, string> setting in prescription.Value)
                     {
-                        using (NpgsqlCommand insert = Database.Command(connection,
+                        Database.Execute(connection,
                             "INSERT INTO PrescriptionSetting (PrescriptionID, SettingName, SettingValue) VALUES (@prescriptionId, @name, @value)",
-                            "prescriptionId", prescription.Key, "name", setting.Key, "value", setting.Value))
-                        {
-                            insert.ExecuteNonQuery();
-                        }
+                            "prescriptionId", prescription.Key, "name", setting.Key, "value", setting.Value);
                     }
-                    using (NpgsqlCommand mark = Database.Command(connection,
-                        "UPDATE Prescription SET IsDataDriven = true WHERE PrescriptionID = @prescriptionId", "prescriptionId", prescription.Key))
-                    {
-                        mark.ExecuteNonQuery();
-                    }
+                    Database.Execute(connection,
+                        "UPDATE Prescription SET IsDataDriven = true WHERE PrescriptionID = @prescriptionId", "prescriptionId", prescription.Key);
                 }
             });
         }
