@@ -264,7 +264,7 @@ namespace Encore.BL
         public static IList<long> RecoverStalledRecalculationJobs(int timeOutInHours)
         {
             // The list is created before the try, so callers always get a list and never null. It
-            // can be empty, and if the unlock throws it still holds the IDs collected.
+            // can be empty, and it is emptied if the query or the unlock throws.
             IList<long> runSuccessQueueIds = new List<long>();
             try
             {
@@ -288,7 +288,8 @@ namespace Encore.BL
             }
             catch (System.Exception error)
             {
-                Log.LogError("Could not recover stalled jobs.", error.InnerException, MethodBase.GetCurrentMethod().DeclaringType);
+                runSuccessQueueIds.Clear();
+                Log.LogError("Could not recover stalled jobs.", error, MethodBase.GetCurrentMethod().DeclaringType);
             }
             return runSuccessQueueIds;
         }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using Encore.BL;
 using Encore.CoreExceptions;
@@ -95,6 +96,23 @@ namespace Recalculation.Tests
             PatientRecalculation.AddPatientToRecalculationQueue(2, RecalculationTypes.DataRecalculate, null, null, null);
             Assert.Equal(2, PatientRecalculation.GetPatientRecalculationQueueItems(10, 1).Count);
             Execute("UPDATE PatientRecalculationQueue SET LockedTime = localtimestamp - interval '3 hours' WHERE PatientRecalculationQueueID = $1", stalled);
+
+            // An unlock that fails recovers nothing, and its error is logged.
+            Execute("CREATE FUNCTION RefuseUpdate() RETURNS trigger AS $$ BEGIN RAISE EXCEPTION 'update refused'; END $$ LANGUAGE plpgsql; " +
+                "CREATE TRIGGER RefuseUpdate BEFORE UPDATE ON PatientRecalculationQueue FOR EACH ROW EXECUTE FUNCTION RefuseUpdate()");
+            TextWriter standardError = Console.Error;
+            StringWriter log = new StringWriter();
+            Console.SetError(log);
+            try
+            {
+                Assert.Empty(PatientRecalculation.RecoverStalledRecalculationJobs(2));
+            }
+            finally
+            {
+                Console.SetError(standardError);
+                Execute("DROP FUNCTION RefuseUpdate() CASCADE");
+            }
+            Assert.Contains("update refused", log.ToString());
 
             Assert.Equal(new[] { stalled }, PatientRecalculation.RecoverStalledRecalculationJobs(2));
             Assert.Empty(PatientRecalculation.RecoverStalledRecalculationJobs(2));
