@@ -98,8 +98,8 @@ namespace Recalculation.Tests
             Execute("UPDATE PatientRecalculationQueue SET LockedTime = localtimestamp - interval '3 hours' WHERE PatientRecalculationQueueID = $1", stalled);
 
             // An unlock that fails recovers nothing, and its error is logged.
-            Execute("CREATE FUNCTION RefuseUpdate() RETURNS trigger AS $$ BEGIN RAISE EXCEPTION 'update refused'; END $$ LANGUAGE plpgsql; " +
-                "CREATE TRIGGER RefuseUpdate BEFORE UPDATE ON PatientRecalculationQueue FOR EACH ROW EXECUTE FUNCTION RefuseUpdate()");
+            Execute("CREATE OR REPLACE FUNCTION RefuseUpdate() RETURNS trigger AS $$ BEGIN RAISE EXCEPTION 'update refused'; END $$ LANGUAGE plpgsql; " +
+                "CREATE OR REPLACE TRIGGER RefuseUpdate BEFORE UPDATE ON PatientRecalculationQueue FOR EACH ROW EXECUTE FUNCTION RefuseUpdate()");
             TextWriter standardError = Console.Error;
             StringWriter log = new StringWriter();
             Console.SetError(log);
