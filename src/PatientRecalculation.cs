@@ -103,7 +103,6 @@ namespace Encore.BL
             // while result starts true so such an item gets no retry.
             RecalculationErrorStatus status = RecalculationErrorStatus.InvalidRecalculationType;
             bool result = true;
-            DateTime startTimer = DateTime.Now;
             // The cast is not range-checked, so an ID that matches no listed case lands in
             // default. There result stays true, the item is deleted and it is never requeued.
             switch ((RecalculationTypes)item.RecalculationTypeID)
@@ -168,8 +167,6 @@ namespace Encore.BL
             {
                 ReprocessQueueItem(item, status);
             }
-
-            TimeSpan executionTime = DateTime.Now - startTimer;
 
             return status;
         }
