@@ -206,7 +206,7 @@ namespace Encore.BL
         /// <returns>True if operation completed successfully; otherwise false.</returns>
         public static bool ReprocessQueueItem(RecalculationItem item, RecalculationErrorStatus lastRecalcStatus)
         {
-            bool fireAlarm = true;
+            bool returnValue = true;
             // Requeueing happens only while the attempt count is below 6. An item at 6 or more is
             // dropped silently, and the method still returns true. Example: an item failing on
             // attempt 5 is requeued with 6, and its next failure ends the chain.
@@ -243,12 +243,12 @@ namespace Encore.BL
                     // Returns false only when requeueing itself threw. The patient's job is then
                     // lost from the queue, because the original row was already deleted by the
                     // caller.
-                    fireAlarm = false;
+                    returnValue = false;
                     Log.LogError("Failed to reprocess queue item " + item.QueueID + ", patient: " + item.PatientID, error, MethodBase.GetCurrentMethod().DeclaringType);
                 }
             }
 
-            return fireAlarm;
+            return returnValue;
         }
 
 
