@@ -262,7 +262,7 @@ namespace Encore.BL
         {
             // The list is created before the try, so callers always get a list and never null. It
             // can be empty, and it is emptied if the query or the unlock throws.
-            IList<long> runSuccessQueueIds = new List<long>();
+            IList<long> recoveredQueueIds = new List<long>();
             try
             {
                 IList<RecalculationItem> stalledJobs = iprda.GetStalledRecalculationJobs(timeOutInHours);
@@ -275,20 +275,20 @@ namespace Encore.BL
                     //
                     foreach (RecalculationItem stalledJob in stalledJobs)
                     {
-                        runSuccessQueueIds.Add(stalledJob.QueueID);
+                        recoveredQueueIds.Add(stalledJob.QueueID);
                     }
 
                     // All stalled IDs are unlocked in one call. Worker threads can pick those jobs
                     // up again, with their attempt counts unchanged.
-                    UnlockRecalculationQueueItems(runSuccessQueueIds);
+                    UnlockRecalculationQueueItems(recoveredQueueIds);
                 }
             }
             catch (System.Exception error)
             {
-                runSuccessQueueIds.Clear();
+                recoveredQueueIds.Clear();
                 Log.LogError("Could not recover stalled jobs.", error, MethodBase.GetCurrentMethod().DeclaringType);
             }
-            return runSuccessQueueIds;
+            return recoveredQueueIds;
         }
 
 
