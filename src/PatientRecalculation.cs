@@ -386,10 +386,10 @@ namespace Encore.BL
                 CompressionTypes defaultCompressionType, summarizedDayCompressionType, summarizedSessionCompressionType, summarizedSplitDayCompressionType, therapyDataCompressionType, waveformCompressionType;
                 CompressionTypes existingCompressionType;
                 bool recompressDeviceSessions, recompressTherapyDays, recompressPatientTherapyData, recompressWaveform;
-                // Each per-table type falls back to CompressionType, which itself defaults to 2
+                // Each per-table type falls back to CompressionType, which itself defaults to Gzip
                 // when unset. Changing only CompressionType therefore moves every table that has
                 // no setting of its own.
-                defaultCompressionType = (CompressionTypes)Encore.Utilities.Config.GetInt("CompressionType", 2); // CompressionTypes.Gzip
+                defaultCompressionType = (CompressionTypes)Encore.Utilities.Config.GetInt("CompressionType", (int)CompressionTypes.Gzip);
                 summarizedDayCompressionType = (CompressionTypes)Encore.Utilities.Config.GetInt("SummarizedDayCompressionType", (int)defaultCompressionType); // CompressionTypes.Gzip
                 summarizedSessionCompressionType = (CompressionTypes)Encore.Utilities.Config.GetInt("SummarizedSessionCompressionType", (int)defaultCompressionType); // CompressionTypes.Gzip
                 summarizedSplitDayCompressionType = (CompressionTypes)Encore.Utilities.Config.GetInt("SummarizedSplitDayCompressionType", (int)defaultCompressionType); // CompressionTypes.Gzip
