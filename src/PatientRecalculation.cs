@@ -47,7 +47,7 @@ namespace Encore.BL
         /// </summary>
         /// <param name="getJobs">The number of jobs to return for processing.</param>
         /// <param name="priority">Queues are sorted with the following priority codes:
-        ///     0 = Recalculate all data since the last recalc (used iprda full or partial database reprocess)
+        ///     0 = Recalculate all data since the last recalc (used for full or partial database reprocess)
         ///     1 = Used for a per-patient recalc for recent therapy days
         ///     2 = Used for all data based recalculations (CMS, Conformance), to process these jobs every X days
         ///     3 = General retries 
